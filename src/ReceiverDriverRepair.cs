@@ -8,7 +8,6 @@ using System.Text.Json;
 using System.Threading;
 using System.Net.NetworkInformation;
 using System.Collections.Concurrent;
-using System.Windows.Forms;
 using System.Diagnostics;
 using System.Management;
 using System.Security.Principal;

@@ -1,0 +1,5 @@
+namespace ZaldeFen;
+internal static class Program
+{
+    internal static int Main() => ReceiverDriverRepair.Run();
+}
