@@ -1,17 +1,11 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
-using System.IO.Compression;
 using System.Linq;
-using System.Security.Cryptography;
 using System.Text.Json;
 using System.Threading;
-using System.Net.NetworkInformation;
-using System.Collections.Concurrent;
 using System.Diagnostics;
-using System.Management;
 using System.Security.Principal;
-using System.Net.Http;
 using ZaldeFen.Core;
 
 namespace ZaldeFen;
