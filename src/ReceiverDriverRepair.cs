@@ -50,7 +50,7 @@ internal static class ReceiverDriverRepair
                 void capture(object? _, DataReceivedEventArgs e) { if (e.Data is null) return; lock (output) { output.Enqueue(e.Data.Length > 300 ? e.Data[..300] : e.Data); while (output.Count > 40) output.Dequeue(); } }
                 string[] snapshot() { lock (output) return output.ToArray(); }
                 using var process = Process.Start(startInfo) ?? throw new IOException("Driver helper did not start.");
-                process.OutputDataReceived += new DataReceivedEventHandler(capture); process.ErrorDataReceived += new DataReceivedEventHandler(capture);
+                process.OutputDataReceived += capture; process.ErrorDataReceived += capture;
                 process.BeginOutputReadLine(); process.BeginErrorReadLine();
                 // Kill(true) also ends child processes; the wait after the kill lets the process
                 // finish before its handle is disposed.
